@@ -147,7 +147,7 @@ internal class Installer {
 
         // An optional install pointer may name a newer release than the channel.
         byte[] pointerBytes = Http.Get(
-            "https://downloads.vendor.example/updates/installs/windows-x64.json",
+            Program.Origin + "/updates/installs/windows-x64.json",
             65536, cancelled, true);
         // The pointer is optional. It is ignored when absent, when unreachable after retries, when
         // damaged (Problem or a missing key), when it fails any check, or when it is not strictly
@@ -176,7 +176,7 @@ internal class Installer {
             }
         }
 
-        string prefix = "https://downloads.vendor.example/updates/releases/" + release.Tag + "/windows-x64/";
+        string prefix = Program.Origin + "/updates/releases/" + release.Tag + "/windows-x64/";
         Dictionary<string, object> catalog = Object(serializer.DeserializeObject(
             Encoding.UTF8.GetString(Checked(prefix + sha + ".json", sha, size))), "catalog");
         // The catalog must repeat the chosen version and tag. This ties a channel or pointer to
@@ -208,7 +208,7 @@ internal class Installer {
             Descriptor(Object(packs[pack.Key], "pack"), out packSha, out packSize, 80L * 1024 * 1024);
             if (packSize != Convert.ToInt64(pack.Value))
                 throw new Problem("The file list and its catalog differ.");
-            release.PackUrls[pack.Key] = "https://downloads.vendor.example/updates/packs/"
+            release.PackUrls[pack.Key] = Program.Origin + "/updates/packs/"
                 + packSha + ".bin";
         }
 

@@ -14,6 +14,9 @@ using Microsoft.Win32;
 
 internal class Problem : Exception { public Problem(string message) : base(message) { } }
 
+// Bytes done, bytes in all, and a status text, or null to keep the text shown.
+internal delegate void Progress(long done, long total, string message);
+
 internal class FileEntry {
     public string Path; public long Size; public string Sha256; public string[] Chunks;
 }
@@ -31,7 +34,10 @@ internal class Release {
 internal static class Program {
     public const string AppName = "Layered Human";
     public const string Title = "Install Layered Human";
-    public const string Origin = "https://downloads.vendor.example";
+    // INSTALLER_ORIGIN points the downloads at another server, such as the stand-in in stubs/.
+    public static string Origin {
+        get { return Environment.GetEnvironmentVariable("INSTALLER_ORIGIN") ?? "https://downloads.vendor.example"; }
+    }
     public const string UninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LayeredHuman";
     public const string LegacyUninstallKey = @"Software\Microsoft\Windows\CurrentVersion\Uninstall\{BF742270-7363-48E6-81D2-B588178D84A6}_is1";
     public const string UninstallerName = "Uninstall Layered Human.exe";
