@@ -12,9 +12,9 @@ internal static class Uninstaller {
     /// replaced or deleted then. Processes that cannot be inspected are passed over.
     /// </summary>
     public static void RequireClosed(string folder) {
+        folder = Path.GetFullPath(folder);
         string[] programs = {
-            Path.Combine(Path.GetFullPath(folder), "LayeredHuman.exe"),
-            Path.Combine(Path.GetFullPath(folder), "AnatomyExplorer.exe")};
+            Path.Combine(folder, "LayeredHuman.exe"), Path.Combine(folder, "AnatomyExplorer.exe")};
         foreach (Process process in Process.GetProcesses()) {
             string file;
             try { file = process.MainModule.FileName; }
