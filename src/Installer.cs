@@ -150,8 +150,9 @@ internal class Installer {
             Program.Origin + "/updates/installs/windows-x64.json",
             65536, cancelled, true);
         // The pointer is optional. It is ignored when absent, when unreachable after retries, when
-        // damaged (Problem or a missing key), when it fails any check, or when it is not strictly
-        // newer. In all those cases the channel's version, tag and catalog descriptor stay in use.
+        // damaged (Problem, a missing key, malformed JSON or a version too long to compare), when
+        // it fails any check, or when it is not strictly newer. In all those cases the channel's
+        // version, tag and catalog descriptor stay in use.
         if (pointerBytes != null) {
             try {
                 Dictionary<string, object> pointer = Object(serializer.DeserializeObject(
@@ -173,6 +174,8 @@ internal class Installer {
                 }
             } catch (Problem) {
             } catch (KeyNotFoundException) {
+            } catch (ArgumentException) {
+            } catch (OverflowException) {
             }
         }
 
@@ -470,6 +473,9 @@ internal class Installer {
             } catch (Problem) {
                 throw;
             } catch (Exception error) {
+                // An error status comes with a response that holds its connection until closed.
+                if (error is WebException && ((WebException)error).Response != null)
+                    ((WebException)error).Response.Close();
                 if (attempt >= 6) throw new Problem("The download kept failing ("
                     + error.Message + "). Check the internet connection, then run "
                     + "the installer again; it carries on where it left off.");
@@ -509,14 +515,15 @@ internal class Installer {
                 | FileAttributes.Hidden);
         }
 
-        // The old installation is renamed aside before the new one moves in. Deleting the backup
-        // is best-effort because files in it may still be locked. A leftover ".old" folder is
-        // removed at the start of the next swap.
+        // The old installation is renamed aside before the new one moves in, and renamed back if
+        // the new one cannot move in. Deleting the backup is best-effort because files in it may
+        // still be locked. A leftover ".old" folder is removed at the start of the next swap.
         if (Directory.Exists(destination)) {
             string backup = destination + ".old";
             if (Directory.Exists(backup)) Directory.Delete(backup, true);
             Directory.Move(destination, backup);
-            Directory.Move(partial, destination);
+            try { Directory.Move(partial, destination); }
+            catch (Exception) { Directory.Move(backup, destination); throw; }
             try { Directory.Delete(backup, true); }
             catch (IOException) {} catch (UnauthorizedAccessException) {}
         } else {
@@ -636,8 +643,12 @@ internal static class Http {
                 // null after the fifth attempt. Required requests wait 1, 4, 9 and 16 seconds
                 // between attempts.
                 if (optional && response != null
-                    && response.StatusCode == HttpStatusCode.NotFound)
+                    && response.StatusCode == HttpStatusCode.NotFound) {
+                    response.Close();
                     return null;
+                }
+                // The error response holds its connection until it is closed.
+                if (response != null) response.Close();
                 if (attempt >= 5) {
                     if (optional) return null;
                     throw new Problem("Could not reach downloads.vendor.example ("

@@ -138,7 +138,8 @@ internal static class Program {
             Title, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Information);
         if (answer == DialogResult.Yes) {
             // Yes never installs, even when neither executable is found.
-            if (File.Exists(app)) Process.Start(new ProcessStartInfo(app) { UseShellExecute = true, WorkingDirectory = existing });
+            // A key without InstallLocation gives a relative path, which names no installation.
+            if (Path.IsPathRooted(app) && File.Exists(app)) Process.Start(new ProcessStartInfo(app) { UseShellExecute = true, WorkingDirectory = existing });
             return false;
         }
         // Cancel or closing the box returns false, so Main exits with 0.

@@ -94,6 +94,14 @@ public class InstallTests {
             File.WriteAllText(pointer, File.ReadAllText(pointer).Replace("\"catalog\"", "\"catalogue\""));
             Assert.Equal(0, site.Install(Path.Combine(site.Root, "damaged"), out status));
             Assert.Equal("installed|1.9.0", status);
+
+            // So does a pointer that is not JSON, and one whose version is too long to compare.
+            File.WriteAllText(pointer, "{\"schema\" 1}");
+            Assert.Equal(0, site.Install(Path.Combine(site.Root, "malformed"), out status));
+            Assert.Equal("installed|1.9.0", status);
+            site.Publish(channel, "1.9.0", site.Files("1.0.0"), "1.99999999999999999999.0");
+            Assert.Equal(0, site.Install(Path.Combine(site.Root, "long"), out status));
+            Assert.Equal("installed|1.9.0", status);
         }
     }
 
