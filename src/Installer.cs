@@ -6,6 +6,7 @@ using System.Net;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.Text;
+using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
@@ -14,12 +15,9 @@ using Microsoft.Win32;
 internal class Installer {
     const int ChunkSize = 4 * 1024 * 1024;
     const int Workers = 8;
-    static readonly System.Text.RegularExpressions.Regex Hash
-        = new System.Text.RegularExpressions.Regex("^[0-9a-f]{64}$");
-    static readonly System.Text.RegularExpressions.Regex Version
-        = new System.Text.RegularExpressions.Regex("^[0-9]+\\.[0-9]+\\.[0-9]+$");
-    static readonly System.Text.RegularExpressions.Regex PackName
-        = new System.Text.RegularExpressions.Regex("^AnatomyExplorer-Windows-pack-[0-9]{4}\\.bin$");
+    static readonly Regex Hash = new Regex("^[0-9a-f]{64}$");
+    static readonly Regex Version = new Regex("^[0-9]+\\.[0-9]+\\.[0-9]+$");
+    static readonly Regex PackName = new Regex("^AnatomyExplorer-Windows-pack-[0-9]{4}\\.bin$");
 
     readonly string destination;
     readonly string partial;
@@ -237,7 +235,7 @@ internal class Installer {
         // Case-insensitive because Windows paths are. Two entries differing only in case would
         // name one file and are rejected as duplicates.
         var paths = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var legacyFiles = new System.Collections.ArrayList();
+        var legacyFiles = new List<object>();
         object[] files = manifest["files"] as object[];
         if (files == null || files.Length == 0)
             throw new Problem("The file list is empty.");
