@@ -47,10 +47,8 @@ internal class Installer {
         InstalledVersion = release.Version;
 
         if (Directory.Exists(destination)) {
-            bool ours = File.Exists(Path.Combine(destination,
-                            "LayeredHuman-Windows-update.json"))
-                     || File.Exists(Path.Combine(destination,
-                            "AnatomyExplorer-Windows-update.json"));
+            bool ours = File.Exists(Path.Combine(destination, Program.PublicManifest))
+                     || File.Exists(Path.Combine(destination, Program.LegacyManifest));
             if (!ours)
                 throw new Problem("The folder " + destination
                     + " already exists and is not a Layered Human installation. "
@@ -141,7 +139,7 @@ internal class Installer {
         if (!platforms.ContainsKey("windows-x64"))
             throw new Problem("There is no Windows release right now. Try again later.");
         string sha; long size;
-        Descriptor(Object(platforms["windows-x64"], "platform"), out sha, out size, 16777216);
+        Descriptor(Object(platforms["windows-x64"], "platform"), out sha, out size, 16 * 1024 * 1024);
 
         // An optional install pointer may name a newer release than the channel.
         byte[] pointerBytes = Http.Get(
@@ -159,7 +157,7 @@ internal class Installer {
                 string pointerTag = Text(pointer, "release_tag");
                 string pointerCatalogSha; long pointerCatalogSize;
                 Descriptor(Object(pointer["catalog"], "catalog"),
-                    out pointerCatalogSha, out pointerCatalogSize, 16777216);
+                    out pointerCatalogSha, out pointerCatalogSize, 16 * 1024 * 1024);
                 if (Number(pointer, "schema") == 1
                     && Text(pointer, "platform") == "windows-x64"
                     && Text(pointer, "channel") == "stable"
@@ -226,7 +224,7 @@ internal class Installer {
             // the pack's declared size, so every range request stays within the pack.
             if (!Hash.IsMatch(item.Key) || !indexedPacks.ContainsKey(blob.Pack)
                 || blob.RawSize <= 0 || blob.RawSize > ChunkSize || blob.Size <= 0
-                || blob.Size > 4 * 1024 * 1024 + 65536
+                || blob.Size > ChunkSize + 65536
                 || blob.Offset + blob.Size > Convert.ToInt64(indexedPacks[blob.Pack]))
                 throw new Problem("The file list has a damaged chunk entry.");
             release.Blobs[item.Key] = blob;
@@ -499,15 +497,15 @@ internal class Installer {
 
         // These two files are what Run looks for to accept an existing folder as an earlier
         // installation.
-        File.WriteAllText(Path.Combine(partial, "LayeredHuman-Windows-update.json"),
+        File.WriteAllText(Path.Combine(partial, Program.PublicManifest),
                           release.ManifestJson, new UTF8Encoding(false));
-        File.WriteAllText(Path.Combine(partial, "AnatomyExplorer-Windows-update.json"),
+        File.WriteAllText(Path.Combine(partial, Program.LegacyManifest),
                           release.LegacyManifestJson, new UTF8Encoding(false));
         // Copy this installer into the bundle as its uninstaller.
         File.Copy(Application.ExecutablePath,
-                  Path.Combine(partial, "Uninstall Layered Human.exe"), true);
+                  Path.Combine(partial, Program.UninstallerName), true);
         foreach (string hidden in new[] {"AnatomyExplorer.exe",
-                                      "AnatomyExplorer-Windows-update.json"}) {
+                                      Program.LegacyManifest}) {
             string path = Path.Combine(partial, hidden);
             File.SetAttributes(path, File.GetAttributes(path)
                 | FileAttributes.Hidden);
@@ -532,9 +530,8 @@ internal class Installer {
     void Register(Release release) {
         string exe = Path.Combine(destination, "LayeredHuman.exe");
         // Under HKCU, so registering needs no administrator rights.
-        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(
-                @"Software\Microsoft\Windows\CurrentVersion\Uninstall\LayeredHuman")) {
-            key.SetValue("DisplayName", "Layered Human");
+        using (RegistryKey key = Registry.CurrentUser.CreateSubKey(Program.UninstallKey)) {
+            key.SetValue("DisplayName", Program.AppName);
             key.SetValue("DisplayVersion", release.Version);
             key.SetValue("Publisher", "Sample Publisher");
             key.SetValue("DisplayIcon", exe);
@@ -543,7 +540,7 @@ internal class Installer {
             key.SetValue("InstallDate", DateTime.Now.ToString("yyyyMMdd"));
             // The path is quoted because the file name contains spaces.
             key.SetValue("UninstallString",
-                "\"" + Path.Combine(destination, "Uninstall Layered Human.exe") + "\" --uninstall");
+                "\"" + Path.Combine(destination, Program.UninstallerName) + "\" --uninstall");
             key.SetValue("NoModify", 1, RegistryValueKind.DWord);
             key.SetValue("NoRepair", 1, RegistryValueKind.DWord);
             // EstimatedSize is in KB, clamped to fit a DWORD. For example, 3,000,000,000 bytes
@@ -571,7 +568,7 @@ internal class Installer {
         type.InvokeMember("IconLocation", BindingFlags.SetProperty, null, item,
             new object[] {target + ",0"});
         type.InvokeMember("Description", BindingFlags.SetProperty, null, item,
-            new object[] {"Layered Human"});
+            new object[] {Program.AppName});
         type.InvokeMember("Save", BindingFlags.InvokeMethod, null, item, null);
     }
 

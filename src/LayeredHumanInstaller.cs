@@ -128,8 +128,8 @@ internal static class Program {
         string app = Path.Combine(existing, "LayeredHuman.exe");
         if (!File.Exists(app)) app = Path.Combine(existing, "AnatomyExplorer.exe");
         var answer = MessageBox.Show(
-            "Layered Human is already installed on this PC, and it keeps itself up to date." +
-            (char)10 + (char)10 + "Yes: open it now." + (char)10 + "No: install a fresh copy anyway." + (char)10 + "Cancel: do nothing.",
+            "Layered Human is already installed on this PC, and it keeps itself up to date.\n\n"
+            + "Yes: open it now.\nNo: install a fresh copy anyway.\nCancel: do nothing.",
             Title, MessageBoxButtons.YesNoCancel, MessageBoxIcon.Information);
         if (answer == DialogResult.Yes) {
             // Yes never installs, even when neither executable is found.
