@@ -44,14 +44,14 @@ internal static class Program {
         string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Programs", AppName);
         string status = null;
         string channel = Origin + "/updates/channels/stable.json";
-        bool register = true, silent = false;
+        bool register = true, uninstall = false;
         string uninstallFrom = null;
         for (int i = 0; i < args.Length; i++) {
             if (args[i] == "--dir" && i + 1 < args.Length) dir = Path.GetFullPath(args[++i]);
             else if (args[i] == "--status" && i + 1 < args.Length) status = args[++i];
             else if (args[i] == "--channel" && i + 1 < args.Length) channel = args[++i];
             else if (args[i] == "--no-register") register = false;
-            else if (args[i] == "--uninstall") silent = true;
+            else if (args[i] == "--uninstall") uninstall = true;
             else if (args[i] == "--uninstall-from" && i + 1 < args.Length) uninstallFrom = args[++i];
         }
 
@@ -59,7 +59,7 @@ internal static class Program {
         Application.SetCompatibleTextRenderingDefault(false);
         // Uninstall runs before the mutex is taken, so it is never refused because an install is
         // in progress.
-        if (silent || uninstallFrom != null) return Uninstaller.Run(uninstallFrom, status != null);
+        if (uninstall || uninstallFrom != null) return Uninstaller.Run(uninstallFrom, status != null);
 
         bool created;
         // Local\ scopes the lock to this logon session. created is false when another process
