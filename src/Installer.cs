@@ -364,7 +364,6 @@ internal class Installer {
         // Largest files first, so the long downloads start early and don't leave one worker busy
         // at the end.
         todo.Sort(delegate(FileEntry a, FileEntry b) { return b.Size.CompareTo(a.Size); });
-        long[] progressBox = new long[] {progressBytes};
 
         // Starts at -1 so the first Interlocked.Increment hands out index 0. Each index goes to
         // exactly one worker.
@@ -384,7 +383,7 @@ internal class Installer {
                         WriteFile(release, entry, Target(partial, entry.Path),
                             delegate(long bytes) {
                                 // Atomic: several workers can complete chunks simultaneously.
-                                long shown = Interlocked.Add(ref progressBox[0], bytes);
+                                long shown = Interlocked.Add(ref progressBytes, bytes);
                                 // Progress counts raw bytes per chunk, added atomically from all
                                 // workers.
                                 progress(shown, release.TotalBytes, null);
