@@ -646,13 +646,13 @@ internal static class Http {
                 if (attempt >= 5) {
                     if (optional) return null;
                     throw new Problem("Could not reach downloads.vendor.example ("
-                    + error.Message + "). Check the internet connection, then try again.");
+                        + error.Message + "). Check the internet connection, then try again.");
                 }
                 Thread.Sleep(1000 * attempt * attempt);
             } catch (Exception error) {
                 if (attempt >= 5) {
                     if (optional) return null;
-                throw new Problem("Could not reach downloads.vendor.example ("
+                    throw new Problem("Could not reach downloads.vendor.example ("
                         + error.Message + "). Check the internet connection, then try again.");
                 }
                 Thread.Sleep(1000 * attempt * attempt);
