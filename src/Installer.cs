@@ -469,8 +469,8 @@ internal class Installer {
                 throw;
             } catch (Exception error) {
                 // An error status comes with a response that holds its connection until closed.
-                if (error is WebException && ((WebException)error).Response != null)
-                    ((WebException)error).Response.Close();
+                var web = error as WebException;
+                if (web != null && web.Response != null) web.Response.Close();
                 if (attempt >= 6) throw new Problem("The download kept failing ("
                     + error.Message + "). Check the internet connection, then run "
                     + "the installer again; it carries on where it left off.");
